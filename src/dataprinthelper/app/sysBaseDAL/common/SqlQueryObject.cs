@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Data;
+
+namespace sysBaseDAL.common
+{
+    public class SqlFilter
+    {
+        public string FieldName;
+        public string Operator;
+        public object Value;
+
+        public SqlFilter(string fieldName, string op, object value)
+        {
+            FieldName = fieldName;
+            Operator = op;
+            Value = value;
+        }
+    }
+
+    //单表查询：select fields from table where 各条件 and 连接，条件值作为参数
+    public class SqlQueryObject
+    {
+        public string TableName;
+        public string Fields;
+        public bool NoLock; //MariaDB 的一致性读本不加锁
+        public List<SqlFilter> Filters = new List<SqlFilter>();
+
+        public SqlQueryObject(string tableName, string fields, bool noLock)
+        {
+            TableName = tableName;
+            Fields = fields;
+            NoLock = noLock;
+        }
+
+        public DataTable[] SqlQueryExec(string connectionString)
+        {
+            string sql = "select " + Fields + " from " + TableName;
+            object[] values = new object[Filters.Count];
+            for (int i = 0; i < Filters.Count; i++)
+            {
+                sql += (i == 0 ? " where " : " and ") + Filters[i].FieldName + " " + Filters[i].Operator + " @p" + i.ToString();
+                values[i] = Filters[i].Value;
+            }
+            return new DataTable[] { new sqlHelper(connectionString).getTableData(sql, values) };
+        }
+    }
+
+    public class SqlQueryExec
+    {
+        private string sql;
+
+        public SqlQueryExec(string sql)
+        {
+            this.sql = sql;
+        }
+
+        public DataTable SqlQueryComm(string connectionString)
+        {
+            return new sqlHelper(connectionString).getTableData(sql);
+        }
+    }
+}
