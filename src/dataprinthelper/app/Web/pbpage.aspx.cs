@@ -155,6 +155,7 @@ public class PbPage : System.Web.UI.Page
                         if (ds3.Rows[0]["iQuery"].ToString() == "1") //如果以url key 查询
                             ds4 = helper.getTableData($"select * from {tableName} where {filekey}='{EscapeSqlText(key.Split(',')[0])}'");
 
+                        setSql = setSql.Replace("{condition}", filters);
                         while (setSql.IndexOf("{") > -1)
                         {
 
@@ -187,7 +188,6 @@ public class PbPage : System.Web.UI.Page
 
 
                         }
-                        setSql = setSql.Replace("{condition}", filters);
                         DataTable ds = helper.getTableData(setSql);
                         printObj.AddPrintDataTable(ds);
                         switch (i)
