@@ -20,21 +20,20 @@ namespace sysBaseDAL.common
     //单表查询：select fields from table where 各条件 and 连接，条件值作为参数
     public class SqlQueryObject
     {
-        public string TableName;
-        public string Fields;
-        public bool NoLock; //MariaDB 的一致性读本不加锁
+        private string tableName;
+        private string fields;
         public List<SqlFilter> Filters = new List<SqlFilter>();
 
+        //noLock: MariaDB 的一致性读本不加锁，无需另加提示
         public SqlQueryObject(string tableName, string fields, bool noLock)
         {
-            TableName = tableName;
-            Fields = fields;
-            NoLock = noLock;
+            this.tableName = tableName;
+            this.fields = fields;
         }
 
         public DataTable[] SqlQueryExec(string connectionString)
         {
-            string sql = "select " + Fields + " from " + TableName;
+            string sql = "select " + fields + " from " + tableName;
             object[] values = new object[Filters.Count];
             for (int i = 0; i < Filters.Count; i++)
             {
