@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -94,7 +95,7 @@ public class PbPageTests : IClassFixture<PbPageTests.TestData>
         Assert.True(cookie.Expires > DateTime.Now.AddYears(9));
 
         var second = await client.GetAsync("pbpage.aspx?iformid=100&irecno=1");
-        Assert.Contains(second.Headers.GetValues("Set-Cookie"), c => c.StartsWith("InstallPrintControl=") && c.Contains("expires=" + DateTime.UtcNow.AddYears(10).ToString("ddd, dd MMM yyyy")));
+        Assert.Contains(second.Headers.GetValues("Set-Cookie"), c => c.StartsWith("InstallPrintControl=") && c.Contains("expires=" + DateTime.UtcNow.AddYears(10).ToString("ddd, dd MMM yyyy", CultureInfo.InvariantCulture)));
         Assert.Contains("TorreTorPrint:", await second.Content.ReadAsStringAsync());
     }
 
