@@ -147,23 +147,32 @@ public class PbPageTests : IClassFixture<PbPageTests.TestData>
         Assert.Contains("alert(\"报表定义不存在！\")", await Page("iformid=100&irecno=99"));
         // the after-print procedure is called with T-SQL's exec, which MariaDB refuses
         Assert.Matches("alert\\(\".*SQL syntax.*\"\\)", await Page("iformid=100&irecno=3&otype=print"));
+        // a message with quotes stays one script string
+        Assert.Matches("alert\\(\"([^\"\\\\]|\\\\.)*nosuch\\.json([^\"\\\\]|\\\\.)*\"\\)", await Page("iformid=100&irecno=2&FormListFileName=nosuch"));
+        // filters may hold conditions only, no function calls
+        Assert.Contains("alert(\"过滤条件格式不正确！\")", await Page("iformid=100&irecno=1&key=A001&filters=" + Uri.EscapeDataString("upper(sBillNo)='A002'")));
     }
 
     [Fact]
     public async Task DatasetsFillTheirPlaceholders()
     {
-        JsonElement report = await Report("iformid=100&irecno=1&key=A001&pb_sCustomer=From%20URL&filters=" + Uri.EscapeDataString("sBillNo='A002'"));
+        JsonElement report = await Report("iformid=100&irecno=1&key=A001&pb_sCustomer=From%20O'Brien&filters=" + Uri.EscapeDataString("sBillNo='A002'"));
         JsonElement row = Rows(report, "DataSet1")[0];
         Assert.Equal("A001", row.GetProperty("sKey").GetString());
         Assert.Equal("user1", row.GetProperty("sUser").GetString());
-        Assert.Equal("From URL", row.GetProperty("sCustomer").GetString());
+        Assert.Equal("From O'Brien", row.GetProperty("sCustomer").GetString());
         Assert.Equal("", row.GetProperty("sNothing").GetString());
         Assert.Equal("A002", Rows(report, "lines").EnumerateArray().Single().GetProperty("sBillNo").GetString());
 
         // the bill row found by the first value of key; no filters: all rows
         report = await Report("iformid=100&irecno=1&key=A002,A001");
         Assert.Equal("Globex", Rows(report, "DataSet1")[0].GetProperty("sCustomer").GetString());
-        Assert.Equal(3, Rows(report, "lines").GetArrayLength());
+        Assert.Equal(4, Rows(report, "lines").GetArrayLength());
+
+        // key and bill values are carried as values, quotes and all
+        report = await Report("iformid=100&irecno=1&key=A'03");
+        Assert.Equal("O'Hara", Rows(report, "main")[0].GetProperty("sCustomer").GetString());
+        Assert.Equal("O'Hara", Rows(report, "DataSet1")[0].GetProperty("sCustomer").GetString());
 
         // no key: 1; a form whose bill is not queried by key leaves bill columns empty
         row = Rows(await Report("iformid=200&irecno=1"), "DataSet1")[0];

@@ -5,7 +5,7 @@ DELETE FROM bscDataUserFormRight;
 DELETE FROM bscDataThisCompanyInfo;
 CREATE TABLE IF NOT EXISTS testOrder (sBillNo VARCHAR(20) PRIMARY KEY, sCustomer VARCHAR(50), sPic VARCHAR(100));
 DELETE FROM testOrder;
-INSERT INTO testOrder VALUES ('1', 'Initech', ''), ('A001', 'Acme', 'orders`a001.png'), ('A002', 'Globex', 'orders`missing.png');
+INSERT INTO testOrder VALUES ('1', 'Initech', ''), ('A001', 'Acme', 'orders`a001.png'), ('A002', 'Globex', 'orders`missing.png'), ('A''03', 'O''Hara', '');
 INSERT INTO bscDataBill VALUES ('100', 'testOrder', 'sBillNo', 1), ('200', 'testOrder', 'sBillNo', 0);
 INSERT INTO bscDataUserFormRight VALUES ('user1', '100', 'fprint'), ('user1', '200', 'fprint'), ('user1', '300', 'fview');
 INSERT INTO bscDataThisCompanyInfo VALUES ('Sample Co', 'logo.png');

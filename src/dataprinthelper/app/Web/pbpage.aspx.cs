@@ -6,6 +6,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Configuration;
 using System.IO;
@@ -121,6 +122,7 @@ public class PbPage : System.Web.UI.Page
                     {
                         string setSetName = "";
                         string setSql = "";
+                        List<object> sqlParms = new List<object>();
                         if (arrySql[i].Split(':').Length == 1)
                         {
                             setSetName = "DataSet" + i.ToString();
@@ -134,18 +136,18 @@ public class PbPage : System.Web.UI.Page
                         key = "1";
                         if (Request["key"] == null)
                         {
-                            setSql = setSql.Replace("{key}", "1").Replace("{userid}", System.Web.HttpContext.Current.User.Identity.Name);
+                            setSql = SetSqlParm(setSql.Replace("{key}", "1"), "userid", System.Web.HttpContext.Current.User.Identity.Name, sqlParms);
 
                         }
                         else
                         {
                             key = Request["key"].ToString();
-                            setSql = setSql.Replace("{key}", Request["key"].ToString()).Replace("{userid}", System.Web.HttpContext.Current.User.Identity.Name);
+                            setSql = SetSqlParm(SetSqlParm(setSql, "key", key, sqlParms), "userid", System.Web.HttpContext.Current.User.Identity.Name, sqlParms);
                         }
 
 
                         string filters;
-                        filters = (Request["filters"] == null) ? "1=1" : Request["filters"].ToString();
+                        filters = (Request["filters"] == null) ? "1=1" : FilterToSql(Request["filters"].ToString(), sqlParms);
 
                         DataTable ds3 = helper.getTableData("select sTableName,sFieldKey,iQuery from bscDataBill where iFormID='" + EscapeSqlText(iformid) + "'");
                         string tableName = ds3.Rows[0][0].ToString();
@@ -168,13 +170,13 @@ public class PbPage : System.Web.UI.Page
                             string parmValue = (Request["pb_" + parmName] == null) ? "" : Server.UrlDecode(Request["pb_" + parmName].ToString());
                             if (Request["pb_" + parmName] != null)
                             {
-                                setSql = setSql.Replace("{" + parmName + "}", parmValue);
+                                setSql = SetSqlParm(setSql, parmName, parmValue, sqlParms);
                             }
                             else if (ds4.Columns.Contains(parmName))
                             {
                                 if (ds4.Rows.Count > 0)
                                 {
-                                    setSql = setSql.Replace("{" + parmName + "}", ds4.Rows[0][parmName].ToString());
+                                    setSql = SetSqlParm(setSql, parmName, ds4.Rows[0][parmName].ToString(), sqlParms);
                                 }
                                 else
                                 {
@@ -188,7 +190,7 @@ public class PbPage : System.Web.UI.Page
 
 
                         }
-                        DataTable ds = helper.getTableData(setSql);
+                        DataTable ds = helper.getTableData(setSql, sqlParms.ToArray());
                         printObj.AddPrintDataTable(ds);
                         switch (i)
                         {
@@ -331,7 +333,7 @@ public class PbPage : System.Web.UI.Page
         }
         catch (Exception ex)
         {
-            string msg = ex.Message.Replace("\r\n", " ").Replace("\n", " ");
+            string msg = HttpUtility.JavaScriptStringEncode(ex.Message.Replace("\r\n", " ").Replace("\n", " "));
             ClientScript.RegisterStartupScript(this.GetType(), "error", "<script>alert(\"" + msg + "\")</script>");
         }
 
@@ -470,6 +472,7 @@ public class PbPage : System.Web.UI.Page
 
                         string setSetName = "";
                         string setSql = "";
+                        List<object> sqlParms = new List<object>();
 
                         if (multiSQL[i].Split(':').Length == 1)
                         {
@@ -512,18 +515,18 @@ public class PbPage : System.Web.UI.Page
                         key = "1";
                         if (Request["key"] == null)
                         {
-                            setSql= setSql.Replace("{key}", "1").Replace("{userid}", System.Web.HttpContext.Current.User.Identity.Name);
+                            setSql= SetSqlParm(setSql.Replace("{key}", "1"), "userid", System.Web.HttpContext.Current.User.Identity.Name, sqlParms);
 
                         }
                         else
                         {
                             key= Request["key"].ToString();
-                            setSql = setSql.Replace("{key}", Request["key"].ToString()).Replace("{userid}", System.Web.HttpContext.Current.User.Identity.Name);
+                            setSql = SetSqlParm(SetSqlParm(setSql, "key", key, sqlParms), "userid", System.Web.HttpContext.Current.User.Identity.Name, sqlParms);
                         }
 
 
                         string filters;
-                        filters = (Request["filters"] == null) ? "1=1" : Request["filters"].ToString();
+                        filters = (Request["filters"] == null) ? "1=1" : FilterToSql(Request["filters"].ToString(), sqlParms);
                         SqlQueryObject sqlQ3;
                         sqlQ3 = new SqlQueryObject("bscDataBill", "sTableName,sFieldKey,iQuery", true);
                         sqlQ3.Filters.Add(new SqlFilter("iFormID", "=", iformid));
@@ -540,6 +543,7 @@ public class PbPage : System.Web.UI.Page
                         }
 
 
+                        setSql = setSql.Replace("{condition}", filters);
                         while (setSql.IndexOf("{") > -1 )
                         {
 
@@ -552,13 +556,13 @@ public class PbPage : System.Web.UI.Page
                             string parmValue = (Request["pb_" + parmName] == null) ? "" : Server.UrlDecode(Request["pb_" + parmName].ToString());
                             if (Request["pb_" + parmName] != null)
                             {
-                                setSql = setSql.Replace("{" + parmName + "}", parmValue);
+                                setSql = SetSqlParm(setSql, parmName, parmValue, sqlParms);
                             }
                             else if (ds4.Columns.Contains(parmName))
                             {
                                 if (ds4.Rows.Count > 0)
                                 {
-                                    setSql = setSql.Replace("{" + parmName + "}", ds4.Rows[0][parmName].ToString());
+                                    setSql = SetSqlParm(setSql, parmName, ds4.Rows[0][parmName].ToString(), sqlParms);
                                 }
                                 else
                                 {
@@ -572,8 +576,7 @@ public class PbPage : System.Web.UI.Page
 
 
                         }
-                        setSql = setSql.Replace("{condition}", filters);
-                        SqlQueryExec sqlE = new SqlQueryExec(setSql);
+                        SqlQueryExec sqlE = new SqlQueryExec(setSql, sqlParms.ToArray());
                         DataTable ds = sqlE.SqlQueryComm(strConn);
                         dataFieldName1 = dataFieldName1 + "'" + TableToXml(ds) + "',";
 
@@ -678,10 +681,11 @@ public class PbPage : System.Web.UI.Page
                     for (int i=0;i< arraysimgs.Length;i++)
                     {
                         string getsingleimage = "";
+                        List<object> imgParms = new List<object>();
 
                         if (otype != "design")
                         {
-                            getsingleimage = arraysimgs[i].Split(',')[0].Replace("{key}", Request["key"].ToString());
+                            getsingleimage = SetSqlParm(arraysimgs[i].Split(',')[0], "key", Request["key"].ToString(), imgParms);
                         }
                         else
                         {
@@ -691,11 +695,11 @@ public class PbPage : System.Web.UI.Page
                             }
                             else
                             {
-                                getsingleimage = arraysimgs[i].Split(',')[0].Replace("{key}", Request["key"].ToString());
+                                getsingleimage = SetSqlParm(arraysimgs[i].Split(',')[0], "key", Request["key"].ToString(), imgParms);
                             }
                         }
                         string fieldname = arraysimgs[i].Split(',')[1];
-                        SqlQueryExec sqlQ3 = new SqlQueryExec(getsingleimage);
+                        SqlQueryExec sqlQ3 = new SqlQueryExec(getsingleimage, imgParms.ToArray());
                         DataTable dd = sqlQ3.SqlQueryComm(strConn);
 
                         for (int j=0;j< dd.Rows.Count;j++)
@@ -839,7 +843,7 @@ public class PbPage : System.Web.UI.Page
         }
         catch (Exception ex)
         {
-            string msg = ex.Message.Replace("\r\n", " ").Replace("\n", " ");
+            string msg = HttpUtility.JavaScriptStringEncode(ex.Message.Replace("\r\n", " ").Replace("\n", " "));
             ClientScript.RegisterStartupScript(this.GetType(), "error", "<script>alert(\"" + msg + "\")</script>");
         }
         
@@ -1084,5 +1088,47 @@ public class PbPage : System.Web.UI.Page
     private string EscapeSqlText(string value)
     {
         return value == null ? "" : value.Replace("'", "''");
+    }
+
+    //把 sql 中的 {parmName}（连同两侧的引号）换成参数 @pN，值加入 values
+    private string SetSqlParm(string sql, string parmName, object value, List<object> values)
+    {
+        values.Add(value);
+        string parm = "@p" + (values.Count - 1).ToString();
+        return sql.Replace("'{" + parmName + "}'", parm).Replace("{" + parmName + "}", parm);
+    }
+
+    //客户端传来的过滤条件：只许字段、比较符、and/or/not/like/in/between/is/null、括号、逗号与常量；
+    //常量换成参数 @pN，值加入 values；字段后紧跟字段、常量或左括号（函数、子查询）的不接受
+    private string FilterToSql(string filters, List<object> values)
+    {
+        string[] keywords = { "and", "or", "not", "like", "in", "between", "is", "null" };
+        StringBuilder sql = new StringBuilder();
+        bool afterField = false;
+        int end = 0;
+        for (Match m = Regex.Match(filters, @"\G\s*(?:N?'((?:[^']|'')*)'|(-?\d+(?:\.\d+)?)|(\w+(?:\.\w+)?)|(<=|>=|<>|!=|[=<>(),]))\s*"); m.Success; m = m.NextMatch())
+        {
+            bool field = m.Groups[3].Success && Array.IndexOf(keywords, m.Groups[3].Value.ToLower()) < 0;
+            if (afterField && (field || !(m.Groups[3].Success || m.Groups[4].Success) || m.Groups[4].Value == "("))
+            {
+                throw new Exception("过滤条件格式不正确！");
+            }
+            if (m.Groups[1].Success || m.Groups[2].Success)
+            {
+                values.Add(m.Groups[1].Success ? m.Groups[1].Value.Replace("''", "'") : m.Groups[2].Value);
+                sql.Append(" @p" + (values.Count - 1).ToString());
+            }
+            else
+            {
+                sql.Append(" " + m.Groups[3].Value + m.Groups[4].Value);
+            }
+            afterField = field;
+            end = m.Index + m.Length;
+        }
+        if (end < filters.Length)
+        {
+            throw new Exception("过滤条件格式不正确！");
+        }
+        return sql.ToString();
     }
 }

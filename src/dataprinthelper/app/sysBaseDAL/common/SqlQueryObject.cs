@@ -47,15 +47,18 @@ namespace sysBaseDAL.common
     public class SqlQueryExec
     {
         private string sql;
+        private object[] values;
 
-        public SqlQueryExec(string sql)
+        //values 依次绑定为参数 @p0、@p1 ...
+        public SqlQueryExec(string sql, params object[] values)
         {
             this.sql = sql;
+            this.values = values;
         }
 
         public DataTable SqlQueryComm(string connectionString)
         {
-            return new sqlHelper(connectionString).getTableData(sql);
+            return new sqlHelper(connectionString).getTableData(sql, values);
         }
     }
 }
