@@ -1093,9 +1093,15 @@ public class PbPage : System.Web.UI.Page
     //把 sql 中的 {parmName}（连同两侧的引号）换成参数 @pN，值加入 values
     private string SetSqlParm(string sql, string parmName, object value, List<object> values)
     {
-        values.Add(value);
-        string parm = "@p" + (values.Count - 1).ToString();
+        string parm = AddSqlParm(value, values);
         return sql.Replace("'{" + parmName + "}'", parm).Replace("{" + parmName + "}", parm);
+    }
+
+    //值加入 values，返回它的参数名 @pN（N 为它在 values 中的位置）
+    private string AddSqlParm(object value, List<object> values)
+    {
+        values.Add(value);
+        return "@p" + (values.Count - 1).ToString();
     }
 
     //客户端传来的过滤条件：只许字段、比较符、and/or/not/like/in/between/is/null、括号、逗号与常量；
@@ -1108,15 +1114,15 @@ public class PbPage : System.Web.UI.Page
         int end = 0;
         for (Match m = Regex.Match(filters, @"\G\s*(?:N?'((?:[^']|'')*)'|(-?\d+(?:\.\d+)?)|(\w+(?:\.\w+)?)|(<=|>=|<>|!=|[=<>(),]))\s*"); m.Success; m = m.NextMatch())
         {
+            bool literal = m.Groups[1].Success || m.Groups[2].Success;
             bool field = m.Groups[3].Success && Array.IndexOf(keywords, m.Groups[3].Value.ToLower()) < 0;
-            if (afterField && (field || !(m.Groups[3].Success || m.Groups[4].Success) || m.Groups[4].Value == "("))
+            if (afterField && (field || literal || m.Groups[4].Value == "("))
             {
                 throw new Exception("过滤条件格式不正确！");
             }
-            if (m.Groups[1].Success || m.Groups[2].Success)
+            if (literal)
             {
-                values.Add(m.Groups[1].Success ? m.Groups[1].Value.Replace("''", "'") : m.Groups[2].Value);
-                sql.Append(" @p" + (values.Count - 1).ToString());
+                sql.Append(" " + AddSqlParm(m.Groups[1].Success ? m.Groups[1].Value.Replace("''", "'") : m.Groups[2].Value, values));
             }
             else
             {
