@@ -104,8 +104,7 @@ public class PbPage : System.Web.UI.Page
                 if (sql.Length > 0)
                 {
 
-                    string[] arrySql = { };
-                    arrySql = sql.Split(';');
+                    string[] arrySql = sql.Split(';');
                     string[] arryDc = { };
                     if (dc != "")
                     {
@@ -113,9 +112,7 @@ public class PbPage : System.Web.UI.Page
                     }
 
 
-                    List<DataTable> dtListArry = new List<DataTable>();
-                    List<string> listArry = new List<string>();
-                    listArry = arrySql.ToList();
+                    List<string> listArry = arrySql.ToList();
                     listArry.Add("thisCompany:select * from vwbscDataThisCompanyInfo");
                     arrySql = listArry.ToArray();
                     for (int i=0;i<arrySql.Length;i++)
@@ -313,7 +310,7 @@ public class PbPage : System.Web.UI.Page
 
                         string afterPrintStoredProcedure = dt0.Rows[0]["sAfterPrintStoredProcedure"].ToString();
                         if (!string.IsNullOrEmpty(afterPrintStoredProcedure)) {
-                            helper.commExec($"exec {afterPrintStoredProcedure} '{EscapeSqlText(iformid)}','{EscapeSqlText(key)}','{EscapeSqlText(userid)}',{1} ");
+                            helper.commExec($"exec {afterPrintStoredProcedure} '{EscapeSqlText(iformid)}','{EscapeSqlText(key)}','{EscapeSqlText(userid)}',1 ");
                         }
                     }
                     string tmpImgUrl = "http://" + port + "fastreportTemp/";
@@ -1031,7 +1028,6 @@ public class PbPage : System.Web.UI.Page
             s.Append(str[iVal[i]]);
 
         }
-        iVal = null;
         return s.ToString();
 
 
@@ -1044,7 +1040,6 @@ public class PbPage : System.Web.UI.Page
         string fileName;
         string fileName2;
         string filePath;
-        int recCount = 0;
         foreach (DataRow dr in DtTable.Rows)
         {
             fileName = dr[PictureFieldName].ToString().Trim();
@@ -1057,7 +1052,6 @@ public class PbPage : System.Web.UI.Page
                 {
                     string singleImgStr= FileToString(fullPath);
                     addPicture = addPicture + "ObjPrintMange.SavePictureFile('" + fileName + "' , '" + singleImgStr + "' );";
-                    recCount = recCount + 1;
                 }
                     
             }
@@ -1076,9 +1070,8 @@ public class PbPage : System.Web.UI.Page
         foreach (FileInfo f in files)
         {
             DateTime createTime = f.CreationTime;
-            TimeSpan ttt = new TimeSpan();
-            ttt = DateTime.Now - createTime;
-            if (ttt.TotalMinutes >= 10)
+            TimeSpan age = DateTime.Now - createTime;
+            if (age.TotalMinutes >= 10)
             {
                 File.Delete(Server.MapPath("/fastreportTemp/" + f.Name));
             }
