@@ -148,11 +148,11 @@ public class PbPage : System.Web.UI.Page
 
                         DataTable ds3 = helper.getTableData("select sTableName,sFieldKey,iQuery from bscDataBill where iFormID='" + EscapeSqlText(iformid) + "'");
                         string tableName = ds3.Rows[0][0].ToString();
-                        string filekey = ds3.Rows[0][1].ToString();
+                        string fieldKey = ds3.Rows[0][1].ToString();
 
                         DataTable ds4 = new DataTable();
                         if (ds3.Rows[0]["iQuery"].ToString() == "1") //如果以url key 查询
-                            ds4 = helper.getTableData($"select * from {tableName} where {filekey}='{EscapeSqlText(key.Split(',')[0])}'");
+                            ds4 = helper.getTableData($"select * from {tableName} where {fieldKey}='{EscapeSqlText(key.Split(',')[0])}'");
 
                         setSql = setSql.Replace("{condition}", filters);
                         while (setSql.IndexOf("{") > -1)
@@ -274,11 +274,11 @@ public class PbPage : System.Web.UI.Page
                 int iCopies = 1;
 
                 printObj.CheckRegister("样例单位", "REGISTRATION-KEY-PLACEHOLDER");
-                string ssport = Request.Url.Host;
-                int iport = Request.Url.Port;
+                string host = Request.Url.Host;
+                int port = Request.Url.Port;
                 string appPath = Request.ApplicationPath;
-                string port = ssport + ":" + iport + appPath;
-                string serverLocalUrl = "http://" + port + "Base/Handler/PbHandler.ashx";
+                string siteRoot = host + ":" + port + appPath;
+                string serverLocalUrl = "http://" + siteRoot + "Base/Handler/PbHandler.ashx";
 
                 printObj.SetPostUrl(string.Format("{0}?from=posturl&irecno={1}&iformid={2}&userid={3}&key={4}", serverLocalUrl, irecno, iformid, userid, key));
                 printObj.SetPageSetUrl(string.Format("{0}?from=pageseturl&irecno={1}&iformid={2}&userid={3}&key={4}", serverLocalUrl, irecno, iformid, userid, key));
@@ -313,7 +313,7 @@ public class PbPage : System.Web.UI.Page
                             helper.commExec($"exec {afterPrintStoredProcedure} '{EscapeSqlText(iformid)}','{EscapeSqlText(key)}','{EscapeSqlText(userid)}',1 ");
                         }
                     }
-                    string tmpImgUrl = "http://" + port + "fastreportTemp/";
+                    string tmpImgUrl = "http://" + siteRoot + "fastreportTemp/";
                     string reportUrl = tmpImgUrl + reportFile;
                     printUrls.Append(PrintFunction.EnBase64(reportUrl));
                 }
@@ -529,13 +529,13 @@ public class PbPage : System.Web.UI.Page
                         sqlQ3.Filters.Add(new SqlFilter("iFormID", "=", iformid));
                         DataTable ds3 = sqlQ3.SqlQueryExec(strConn)[0];
                         string tableName = ds3.Rows[0][0].ToString();
-                        string filekey = ds3.Rows[0][1].ToString();
+                        string fieldKey = ds3.Rows[0][1].ToString();
 
                         DataTable ds4 = new DataTable();
                         if (ds3.Rows[0]["iQuery"].ToString() == "1") //如果以url key 查询
                         {
                             SqlQueryObject sqlQ4 = new SqlQueryObject(tableName, "*", true);
-                            sqlQ4.Filters.Add(new SqlFilter(filekey, "=", key.Split(',')[0]));
+                            sqlQ4.Filters.Add(new SqlFilter(fieldKey, "=", key.Split(',')[0]));
                             ds4 = sqlQ4.SqlQueryExec(strConn)[0];
                         }
 
@@ -749,14 +749,14 @@ public class PbPage : System.Web.UI.Page
                 }
 
                 StringBuilder sBuffer = new StringBuilder();
-                string ssport = Request.Url.Host;
-                int iport = Request.Url.Port;
+                string host = Request.Url.Host;
+                int port = Request.Url.Port;
                 string appPath = Request.ApplicationPath;
-                string port = ssport + ":" + iport + appPath;
+                string siteRoot = host + ":" + port + appPath;
 
 
 
-                string serverLocalUrl = "http://" + port+"Base/Handler/PbHandler.ashx";
+                string serverLocalUrl = "http://" + siteRoot+"Base/Handler/PbHandler.ashx";
 
                 sBuffer.Append("<script language='javascript'>window.onload = function() { try { var ObjPrintMange =  new ActiveXObject('WebPrint.WebPrintUnit'); } catch(e) { if( confirm('打印控件未安装，现在下载吗?') ) { window.location='/PrintActivex.exe'; } return; } var OldVersion=ObjPrintMange.Version; NewVerion='5.0(2011-08-01)'; if(OldVersion < NewVerion) { ObjPrintMange = null; alert('打印控件需升级。请先进行下载，下载后关闭IE，然后安装升级版。'); window.location='/PrintActivex.exe'; return;  } ");
                 sBuffer.Append(" ObjPrintMange.CheckReg('示例单位', 'REGISTRATION-CODE-PLACEHOLDER'); ");
