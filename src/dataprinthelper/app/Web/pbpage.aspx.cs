@@ -376,10 +376,10 @@ public class PbPage : System.Web.UI.Page
             string irecno;
             String pbstr;
 
-            string dataFieldName1;
-            string dataFieldName2;
-            string dataFieldName3;
-            string dataFieldName4;
+            string dataSetXmls;
+            string savePictureScript;
+            string addPictureScript;
+            string masterOptionsScript;
 
             string setDataSource = "";
 
@@ -393,10 +393,10 @@ public class PbPage : System.Web.UI.Page
             irecno = (Request["irecno"] == null) ? "0" : Request["irecno"].ToString();
 
             pbstr = "";
-            dataFieldName1 = "";
-            dataFieldName2 = "";
-            dataFieldName3 = "";
-            dataFieldName4 = "";
+            dataSetXmls = "";
+            savePictureScript = "";
+            addPictureScript = "";
+            masterOptionsScript = "";
 
 
             SqlQueryObject sqlQ1;
@@ -575,7 +575,7 @@ public class PbPage : System.Web.UI.Page
                         }
                         SqlQueryExec sqlE = new SqlQueryExec(setSql, sqlParms.ToArray());
                         DataTable ds = sqlE.SqlQueryComm(strConn);
-                        dataFieldName1 = dataFieldName1 + "'" + TableToXml(ds) + "',";
+                        dataSetXmls = dataSetXmls + "'" + TableToXml(ds) + "',";
 
 
                         if (arrydc.Length > 0)
@@ -600,8 +600,8 @@ public class PbPage : System.Web.UI.Page
                                     string[] FieldNameList = previewDcNameSet.Split(',');
                                     for (int x = 0; x < FieldNameList.Length; x++)
                                     {
-                                        dataFieldName2 = dataFieldName2 + TablePictureToStr(ds, FieldNameList[x]);
-                                        dataFieldName3 = dataFieldName3 + "ObjPrintMange.AddPicturePrint('" + FieldNameList[x] + "', 1, '" + FieldNameList[x] + "','" + (i + 1) + "', 1 );";
+                                        savePictureScript = savePictureScript + TablePictureToStr(ds, FieldNameList[x]);
+                                        addPictureScript = addPictureScript + "ObjPrintMange.AddPicturePrint('" + FieldNameList[x] + "', 1, '" + FieldNameList[x] + "','" + (i + 1) + "', 1 );";
                                     }
                                     break;
                                 }
@@ -634,7 +634,7 @@ public class PbPage : System.Web.UI.Page
                         DataTable dataExtra = JsonConvert.DeserializeObject<DataTable>(value);
                         dataExtra.TableName = "dataExtra";
                         setDataSource = setDataSource + "ObjPrintMange.DataSetName" + (tableCount + 1).ToString() + "='dataExtra';";
-                        dataFieldName1 = dataFieldName1 + "'" + TableToXml(dataExtra) + "',";
+                        dataSetXmls = dataSetXmls + "'" + TableToXml(dataExtra) + "',";
                         tableCount = tableCount + 1;
 
 
@@ -644,14 +644,14 @@ public class PbPage : System.Web.UI.Page
 
 
 
-                if (dataFieldName1.Length > 0)
+                if (dataSetXmls.Length > 0)
                 {
                     for (int i = 0; i < 6 - tableCount; i++)
                     {
-                        dataFieldName1 = dataFieldName1 + "'',";
+                        dataSetXmls = dataSetXmls + "'',";
                     }
 
-                    dataFieldName1 = dataFieldName1.Remove(dataFieldName1.Length - 1, 1);
+                    dataSetXmls = dataSetXmls.Remove(dataSetXmls.Length - 1, 1);
 
                 }               
 
@@ -664,7 +664,7 @@ public class PbPage : System.Web.UI.Page
                     string strDetial;
                     strMaster = ds1.Rows[0]["sLinkField"].ToString().Split(',')[0];
                     strDetial = ds1.Rows[0]["sLinkField"].ToString().Split(',')[1];
-                    dataFieldName4 = "ObjPrintMange.MasterOptions(1, '" + strMaster + "', " + strDetial + " );";
+                    masterOptionsScript = "ObjPrintMange.MasterOptions(1, '" + strMaster + "', " + strDetial + " );";
 
                 }
 
@@ -713,15 +713,15 @@ public class PbPage : System.Web.UI.Page
                             }
                             string singleImgStr= FileToString(dd.Rows[j][0].ToString());
 
-                            dataFieldName2 = dataFieldName2 + "ObjPrintMange.SavePictureFile('" + fileName + "' , '" + singleImgStr + "' );";
+                            savePictureScript = savePictureScript + "ObjPrintMange.SavePictureFile('" + fileName + "' , '" + singleImgStr + "' );";
 
                             if (i==0 && j == 0)
                             {
-                                dataFieldName3 = dataFieldName3 + "ObjPrintMange.AddPicturePrint('imgobj" + i + j + "', 0, '" + fileName + "','1', 1 );";
+                                addPictureScript = addPictureScript + "ObjPrintMange.AddPicturePrint('imgobj" + i + j + "', 0, '" + fileName + "','1', 1 );";
                             }
                             else
                             {
-                                dataFieldName3 = dataFieldName3 + "ObjPrintMange.AddPicturePrint('imgobj" + i + j + "', 0, '" + fileName + "','1', 0 );";
+                                addPictureScript = addPictureScript + "ObjPrintMange.AddPicturePrint('imgobj" + i + j + "', 0, '" + fileName + "','1', 0 );";
                             }
 
 
@@ -780,13 +780,13 @@ public class PbPage : System.Web.UI.Page
                 }
 
 
-                if (dataFieldName2.Length > 0)
+                if (savePictureScript.Length > 0)
                 {
-                    sBuffer.Append(dataFieldName2);
+                    sBuffer.Append(savePictureScript);
                 }
-                if (dataFieldName3.Length > 0)
+                if (addPictureScript.Length > 0)
                 {
-                    sBuffer.Append(dataFieldName3);
+                    sBuffer.Append(addPictureScript);
                 }
 
                 sBuffer.Append( setDataSource);
@@ -817,13 +817,13 @@ public class PbPage : System.Web.UI.Page
                     sBuffer.Append(pbstr + "' , '");
                     sBuffer.Append(pParmNames + "', '");
                     sBuffer.Append(pParmValues + "', ");
-                    sBuffer.Append(dataFieldName1 + ");");
+                    sBuffer.Append(dataSetXmls + ");");
                 }
 
 
-                if (dataFieldName4.Length > 0)
+                if (masterOptionsScript.Length > 0)
                 {
-                    sBuffer.Append( dataFieldName4);
+                    sBuffer.Append( masterOptionsScript);
                 }
 
                 sBuffer.Append("ObjPrintMange = null; } </script>");
@@ -1038,16 +1038,16 @@ public class PbPage : System.Web.UI.Page
     {
         string addPicture = "";
         string fileName;
-        string fileName2;
-        string filePath;
+        string folderName;
+        string pictureFileName;
         foreach (DataRow dr in DtTable.Rows)
         {
             fileName = dr[PictureFieldName].ToString().Trim();
             if (fileName != "")
             {
-                fileName2 = fileName.Substring(0, fileName.IndexOf('`'));
-                filePath = fileName.Substring(fileName.IndexOf('`') + 1, fileName.Length - fileName.IndexOf('`') - 1);
-                string fullPath = "/Base/imageUpload/images/" + fileName2 + "/" + filePath;
+                folderName = fileName.Substring(0, fileName.IndexOf('`'));
+                pictureFileName = fileName.Substring(fileName.IndexOf('`') + 1, fileName.Length - fileName.IndexOf('`') - 1);
+                string fullPath = "/Base/imageUpload/images/" + folderName + "/" + pictureFileName;
                 if (File.Exists(Server.MapPath(fullPath))) 
                 {
                     string singleImgStr= FileToString(fullPath);
